@@ -1,4 +1,6 @@
+using System.Net;
 using VaultSharp;
+using VaultSharp.Core;
 using VaultSharp.V1.Commons;
 
 namespace Sellerix.Vault.VaultIntegration;
@@ -11,22 +13,36 @@ public static class VaultClientExtensions
     /// <summary>
     /// Extension metod for <see cref="IVaultClient"/>
     /// </summary>
-    public static async Task<SecretData> ReadSecretAsync(this IVaultClient vaultClient, string path, int? version = null, string? mountPoint = null, string? wrapTimeToLive = null)
+    public static async Task<SecretData?> ReadSecretAsync(this IVaultClient vaultClient, string path, int? version = null, string? mountPoint = null, string? wrapTimeToLive = null)
     {
         // Reads from the KV version 2 engine and unwraps the response envelope, returning only the
-        // secret data with its metadata.
-        var secret = await vaultClient.V1.Secrets.KeyValue.V2.ReadSecretAsync(path, version, mountPoint, wrapTimeToLive);
-        return secret.Data;
+        // secret data with its metadata, or null when Vault does not hold the secret.
+        try
+        {
+            var secret = await vaultClient.V1.Secrets.KeyValue.V2.ReadSecretAsync(path, version, mountPoint, wrapTimeToLive);
+            return secret.Data;
+        }
+        catch (VaultApiException ex) when (ex.HttpStatusCode == HttpStatusCode.NotFound)
+        {
+            return null;
+        }
     }
 
     /// <summary>
     /// Extension metod for <see cref="IVaultClient"/>
     /// </summary>
-    public static async Task<SecretData<T>> ReadSecretAsync<T>(this IVaultClient vaultClient, string path, int? version = null, string? mountPoint = null, string? wrapTimeToLive = null)
+    public static async Task<SecretData<T>?> ReadSecretAsync<T>(this IVaultClient vaultClient, string path, int? version = null, string? mountPoint = null, string? wrapTimeToLive = null)
     {
         // Same as the untyped overload, but deserializes the secret's data into T.
-        var secret = await vaultClient.V1.Secrets.KeyValue.V2.ReadSecretAsync<T>(path, version, mountPoint, wrapTimeToLive);
-        return secret.Data;
+        try
+        {
+            var secret = await vaultClient.V1.Secrets.KeyValue.V2.ReadSecretAsync<T>(path, version, mountPoint, wrapTimeToLive);
+            return secret.Data;
+        }
+        catch (VaultApiException ex) when (ex.HttpStatusCode == HttpStatusCode.NotFound)
+        {
+            return null;
+        }
     }
 
     /// <summary>

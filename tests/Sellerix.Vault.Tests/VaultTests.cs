@@ -1,7 +1,100 @@
+using System.ComponentModel.DataAnnotations;
+using Microsoft.Extensions.Configuration;
+using Sellerix.Configuration;
+using Sellerix.Configuration.Enums;
+using Sellerix.Configuration.Interfaces;
+using Sellerix.Vault.VaultIntegration;
+using VaultSharp;
+using VaultSharp.Core;
+using VaultSharp.V1.AuthMethods.Token;
+
 namespace Sellerix.Vault.Tests;
+
+public class AppModel : IConfigurationModel
+{
+    public string SectionName => "App";
+
+    [Required]
+    public string? Name { get; set; }
+
+    [Range(1, 65535)]
+    public int Port { get; set; }
+}
 
 public class VaultTests
 {
+    private const string Token = "test-token";
+    private static readonly string Address = StartServer();
+    private static readonly IVaultClient Client = new VaultClient(new VaultClientSettings(Address, new TokenAuthMethodInfo(Token)));
+
+    private static string StartServer()
+    {
+        var server = VaultServer.Create(["--urls", "http://127.0.0.1:0", "--Token", Token, "--Logging:LogLevel:Default", "Warning"]);
+        server.StartAsync().GetAwaiter().GetResult();
+        return server.Urls.First();
+    }
+
+    private static Task Write(string path, object data) => Client.V1.Secrets.KeyValue.V2.WriteSecretAsync(path, data, mountPoint: "secret");
+
+    private static VaultOptions Options(string path) => new() { Address = Address, Secret = Token, VaultPath = path, MountPath = "secret" };
+
+    [Fact]
+    public async Task AddVaultLoadsTheSecretsWithTheSensitiveValuesInPlace()
+    {
+        await Write("app_insen", new { App = new { Name = "shop", Port = 8080 } });
+        await Write("app_sen", new { Database = new { User = "DB_USER", Password = "DB_PASSWORD" } });
+        await Write("app_sen_keys", new Dictionary<string, string> { ["DB_USER"] = "admin", ["DB_PASSWORD"] = "s3cret" });
+
+        var configuration = new ConfigurationBuilder().AddVault(options =>
+        {
+            options.Address = Address;
+            options.Secret = Token;
+            options.VaultPath = "app";
+            options.MountPath = "secret";
+        }).Build();
+
+        Assert.Equal("shop", configuration["App:Name"]);
+        Assert.Equal("8080", configuration["App:Port"]);
+        Assert.Equal("admin", configuration["Database:User"]);
+        Assert.Equal("s3cret", configuration["Database:Password"]);
+        Assert.Equal(ConfigurationProviderType.Vault, ConfigurationVariables.ConfigurationProviderTypeValue);
+    }
+
+    [Fact]
+    public async Task AddVaultWithReadyOptionsLoadsTheInsensitiveSecretAlone()
+    {
+        await Write("ready_insen", new { App = new { Name = "ready", Port = 1 } });
+
+        var configuration = new ConfigurationBuilder().AddVault(Options("ready")).Build();
+
+        Assert.Equal("ready", configuration["App:Name"]);
+    }
+
+    [Fact]
+    public async Task BuildThrowsOneValidationExceptionWithEveryBrokenRule()
+    {
+        await Write("invalid_insen", new { App = new { Port = 0 } });
+
+        var exception = Assert.Throws<ValidationException>(() => new ConfigurationBuilder().AddVault(Options("invalid")).Build());
+
+        Assert.Contains("The Name field is required.", exception.Message);
+        Assert.Contains("The field Port must be between 1 and 65535.", exception.Message);
+    }
+
+    [Fact]
+    public async Task ClientExtensionsReadVersionsAndLetAllButNotFoundThrough()
+    {
+        await Write("versions", new { Key = "first" });
+        await Write("versions", new { Key = "second" });
+
+        Assert.Equal(2, await Client.GetCurrentSecretVersion("versions", "secret"));
+        Assert.Equal("first", (await Client.ReadSecretAsync("versions", 1, "secret"))!.Data["Key"].ToString());
+        Assert.Equal("second", (await Client.ReadSecretAsync<Dictionary<string, string>>("versions", mountPoint: "secret"))!.Data["Key"]);
+        Assert.Null(await Client.ReadSecretAsync("missing", mountPoint: "secret"));
+        var denied = new VaultClient(new VaultClientSettings(Address, new TokenAuthMethodInfo("wrong")));
+        await Assert.ThrowsAsync<VaultApiException>(() => denied.ReadSecretAsync("versions", mountPoint: "secret"));
+    }
+
     [Fact]
     public void EnvironmentVariablesReadTheVaultVariables()
     {
