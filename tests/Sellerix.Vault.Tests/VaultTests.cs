@@ -96,6 +96,38 @@ public class VaultTests
     }
 
     [Fact]
+    public async Task ReloadServesANewVersionKeepsTheValuesOfAnInvalidOneAndStopsOnDispose()
+    {
+        await Write("reload_insen", new { App = new { Name = "before", Port = 1 } });
+        var options = Options("reload");
+        options.ReloadOnChange = true;
+        options.ReloadDelay = 50;
+        var configuration = new ConfigurationBuilder().AddVault(options).Build();
+        var reloaded = new TaskCompletionSource();
+        configuration.GetReloadToken().RegisterChangeCallback(_ => reloaded.TrySetResult(), null);
+
+        await Write("reload_insen", new { App = new { Name = "after", Port = 1 } });
+        await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("after", configuration["App:Name"]);
+
+        var error = new StringWriter();
+        Console.SetError(error);
+        await Write("reload_insen", new { App = new { Name = "broken", Port = 0 } });
+        for (var i = 0; i < 200 && !error.ToString().Contains("Secret validation errors"); i++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.Contains("Secret validation errors: The field Port must be between 1 and 65535.", error.ToString());
+        Assert.Equal("after", configuration["App:Name"]);
+
+        ((IDisposable)configuration).Dispose();
+        await Task.Delay(200);
+        await Write("reload_insen", new { App = new { Name = "disposed", Port = 1 } });
+        await Task.Delay(300);
+        Assert.Equal("after", configuration["App:Name"]);
+    }
+
+    [Fact]
     public void EnvironmentVariablesReadTheVaultVariables()
     {
         Environment.SetEnvironmentVariable(Constants.Address, "http://127.0.0.1:8200");
