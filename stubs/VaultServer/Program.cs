@@ -61,7 +61,7 @@ public static class VaultServer
                     {
                         current_version = versions.Count,
                         oldest_version = 1,
-                        versions = versions.Select((x, i) => (i, x)).ToDictionary(x => (x.i + 1).ToString(), x => Metadata(x.i + 1, x.x)),
+                        versions = Enumerable.Range(1, versions.Count).ToDictionary(n => n.ToString(), n => Metadata(n, versions[n - 1])),
                     },
                 });
             }
