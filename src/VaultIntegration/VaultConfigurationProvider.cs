@@ -80,9 +80,10 @@ public class VaultConfigurationProvider : ConfigurationProvider, IDisposable
             secretsBuilder.Append(validatedSensitiveSecret);
             foreach (var sensitiveSecretParameter in sensitiveKeysSecret.Data)
             {
-                // Replaces each placeholder key with its value across the whole serialized JSON
-                // text, so a key that occurs elsewhere in the text is replaced there as well.
-                secretsBuilder.Replace(sensitiveSecretParameter.Key, sensitiveSecretParameter.Value);
+                // Replaces each placeholder key with its value, escaped for a JSON string, across the
+                // whole serialized JSON text, so a key that occurs elsewhere in the text is replaced
+                // there as well.
+                secretsBuilder.Replace(sensitiveSecretParameter.Key, JsonEncodedText.Encode(sensitiveSecretParameter.Value).Value);
             }
             
             // Versions are recorded per secret name so the watcher can compare each one later.
@@ -93,11 +94,12 @@ public class VaultConfigurationProvider : ConfigurationProvider, IDisposable
         if (insensitiveSecret != null)
         {
             var validatedInsensitiveSecret = ValidateSecrets(insensitiveSecret.Data);
-            if (secretsBuilder.Length == 0)
+            // An empty secret is not merged, so no comma is left beside a brace.
+            if (secretsBuilder.Length == 0 || sensitiveSecret?.Data.Count == 0)
             {
-                secretsBuilder.Append(validatedInsensitiveSecret);
+                secretsBuilder.Clear().Append(validatedInsensitiveSecret);
             }
-            else
+            else if (insensitiveSecret.Data.Count > 0)
             {
                 // Drops the closing brace of the first object and the opening brace of the second
                 // so both become one JSON object, e.g. {"a":1} and {"b":2} give {"a":1,\n"b":2}.
@@ -184,16 +186,25 @@ public class VaultConfigurationProvider : ConfigurationProvider, IDisposable
             await Task.Delay(_config.ReloadDelay, cancellationToken);
             var currentSecretsVersion = new Dictionary<string, int>();
             var needReload = false;
-            foreach (var version in _lastSecretsVersion)
+            try
             {
-                // Any changed version triggers a full reload of all three secrets rather than just
-                // the changed one.
-                var currentVersion = await _client.GetCurrentSecretVersion(version.Key, _config.MountPath);
-                if (currentVersion != version.Value)
+                foreach (var version in _lastSecretsVersion)
                 {
-                    needReload = true;
+                    // Any changed version triggers a full reload of all three secrets rather than just
+                    // the changed one.
+                    var currentVersion = await _client.GetCurrentSecretVersion(version.Key, _config.MountPath);
+                    if (currentVersion != version.Value)
+                    {
+                        needReload = true;
+                    }
+                    currentSecretsVersion.Add(version.Key, currentVersion);
                 }
-                currentSecretsVersion.Add(version.Key, currentVersion);
+            }
+            catch (Exception ex)
+            {
+                // A failed check keeps the stored versions, so the next cycle checks them again.
+                Log.Error("Secret version check errors: " + ex.Message + ".");
+                continue;
             }
 
             if (needReload)
@@ -208,8 +219,14 @@ public class VaultConfigurationProvider : ConfigurationProvider, IDisposable
                 {
                     Log.Error("Secret validation errors: " + ex.Message + ".");
                 }
+                catch (Exception ex)
+                {
+                    // A failed read keeps the stored versions, so the next cycle reloads again.
+                    Log.Error("Secret reload errors: " + ex.Message + ".");
+                    continue;
+                }
             }
-            // The new versions are stored even when the reload failed, so the same version does
+            // The new versions are stored even when validation failed, so the same version does
             // not retry every cycle.
             _lastSecretsVersion = currentSecretsVersion;
         }

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Sellerix.Configuration;
 using Sellerix.Configuration.Enums;
@@ -24,19 +25,21 @@ public class AppModel : IConfigurationModel
 public class VaultTests
 {
     private const string Token = "test-token";
-    private static readonly string Address = StartServer();
+    private static readonly string Address = StartServer("http://127.0.0.1:0").Urls.First();
     private static readonly IVaultClient Client = new VaultClient(new VaultClientSettings(Address, new TokenAuthMethodInfo(Token)));
 
-    private static string StartServer()
+    private static WebApplication StartServer(string url)
     {
-        var server = VaultServer.Create(["--urls", "http://127.0.0.1:0", "--Token", Token, "--Logging:LogLevel:Default", "Warning"]);
+        var server = VaultServer.Create(["--urls", url, "--Token", Token, "--Logging:LogLevel:Default", "Warning"]);
         server.StartAsync().GetAwaiter().GetResult();
-        return server.Urls.First();
+        return server;
     }
 
-    private static Task Write(string path, object data) => Client.V1.Secrets.KeyValue.V2.WriteSecretAsync(path, data, mountPoint: "secret");
+    private static Task Write(string path, object data, IVaultClient? client = null) =>
+        (client ?? Client).V1.Secrets.KeyValue.V2.WriteSecretAsync(path, data, mountPoint: "secret");
 
-    private static VaultOptions Options(string path) => new() { Address = Address, Secret = Token, VaultPath = path, MountPath = "secret" };
+    private static VaultOptions Options(string path, string? address = null) =>
+        new() { Address = address ?? Address, Secret = Token, VaultPath = path, MountPath = "secret" };
 
     [Fact]
     public async Task AddVaultLoadsTheSecretsWithTheSensitiveValuesInPlace()
@@ -58,6 +61,20 @@ public class VaultTests
         Assert.Equal("admin", configuration["Database:User"]);
         Assert.Equal("s3cret", configuration["Database:Password"]);
         Assert.Equal(ConfigurationProviderType.Vault, ConfigurationVariables.ConfigurationProviderTypeValue);
+    }
+
+    [Fact]
+    public async Task AddVaultEscapesSensitiveValuesAndMergesEmptySecrets()
+    {
+        await Write("quote_insen", new { });
+        await Write("quote_sen", new { Database = new { Password = "DB_PASSWORD" } });
+        await Write("quote_sen_keys", new Dictionary<string, string> { ["DB_PASSWORD"] = "a\"b\\c" });
+        await Write("empty_insen", new { App = new { Name = "shop", Port = 1 } });
+        await Write("empty_sen", new { });
+        await Write("empty_sen_keys", new Dictionary<string, string>());
+
+        Assert.Equal("a\"b\\c", new ConfigurationBuilder().AddVault(Options("quote")).Build()["Database:Password"]);
+        Assert.Equal("shop", new ConfigurationBuilder().AddVault(Options("empty")).Build()["App:Name"]);
     }
 
     [Fact]
@@ -125,6 +142,31 @@ public class VaultTests
         await Write("reload_insen", new { App = new { Name = "disposed", Port = 1 } });
         await Task.Delay(300);
         Assert.Equal("after", configuration["App:Name"]);
+    }
+
+    [Fact]
+    public async Task ReloadGoesOnAfterVaultWasUnreachable()
+    {
+        var server = StartServer("http://127.0.0.1:0");
+        var address = server.Urls.First();
+        var client = new VaultClient(new VaultClientSettings(address, new TokenAuthMethodInfo(Token)));
+        await Write("outage_insen", new { App = new { Name = "before", Port = 1 } }, client);
+        var options = Options("outage", address);
+        options.ReloadOnChange = true;
+        options.ReloadDelay = 50;
+        var configuration = new ConfigurationBuilder().AddVault(options).Build();
+        var reloaded = new TaskCompletionSource();
+        configuration.GetReloadToken().RegisterChangeCallback(_ => reloaded.TrySetResult(), null);
+
+        await server.StopAsync();
+        await Task.Delay(300);
+        server = StartServer(address);
+        await Write("outage_insen", new { App = new { Name = "lost", Port = 1 } }, client);
+        await Write("outage_insen", new { App = new { Name = "after", Port = 1 } }, client);
+        await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("after", configuration["App:Name"]);
+        ((IDisposable)configuration).Dispose();
+        await server.StopAsync();
     }
 
     [Fact]
