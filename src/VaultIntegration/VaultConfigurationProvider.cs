@@ -211,7 +211,7 @@ public class VaultConfigurationProvider : ConfigurationProvider, IDisposable
             {
                 try
                 {
-                    var (settings, lastSecretsVersion) = await GetSecretsAsync();
+                    var (settings, _) = await GetSecretsAsync();
                     Data = settings;
                     OnReload();
                 }
